@@ -21,7 +21,7 @@ namespace Meldanix.Diagnostics.NTService
 
         public void ConfigureServices(IServiceCollection services)
         {
-            services.AddMvc()
+            services.AddMvc(options => options.EnableEndpointRouting = false)
                     .SetCompatibilityVersion(CompatibilityVersion.Version_2_1);
 
             services.AddSignalR();
@@ -44,7 +44,7 @@ namespace Meldanix.Diagnostics.NTService
             // of true.
             if (Configuration.GetValue<bool>(Constants.ALLOW_DIAGNOSTICS_CONSOLE, true))
             {
-                app.UseSignalR(routes =>
+                app.UseRouting().UseEndpoints(routes =>
                 {
                     routes.MapHub<ForwarderHub>("/forwarderHub");
                 });
