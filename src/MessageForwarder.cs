@@ -86,7 +86,7 @@ namespace Meldanix.Diagnostics.NTService
                     {
                         logLevel = parsedLevel;
                     }
-                    else
+                    else if (string.IsNullOrEmpty(logLevelObj?.ToString()))
                     {
                         messageFields[Constants.LOG_LEVEL] = logLevel;
                     }
