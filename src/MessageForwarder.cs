@@ -77,11 +77,11 @@ namespace Meldanix.Diagnostics.NTService
                     // Obtain and cast the LogLevel
                     var logLevel = LogLevel.Information;
                     object logLevelObj = null;
-                    // A level missing or not matching a LogLevel name, e.g. "Verbose", falls back
-                    // to Information, and only a missing or empty level is written back into the
-                    // fields.
+                    // A level missing, null or not matching a LogLevel name, e.g. "Verbose", falls
+                    // back to Information, and only a missing, null or empty level is written back
+                    // into the fields.
                     if (messageFields.TryGetValue(Constants.LOG_LEVEL, out logLevelObj) &&
-                        !string.IsNullOrEmpty(logLevelObj.ToString()) &&
+                        !string.IsNullOrEmpty(logLevelObj?.ToString()) &&
                         Enum.TryParse<LogLevel>(logLevelObj.ToString(), out var parsedLevel))
                     {
                         logLevel = parsedLevel;

@@ -75,14 +75,15 @@ namespace Meldanix.Diagnostics.NTService.Tests
         {
             var (forwarder, logger, serverIP) = Forwarder();
             forwarder.ForwardViaLogging("[{\"Message\":\"w\",\"LogLevel\":\"Warning\"},{\"Message\":\"m\"}," +
-                                        "{\"Message\":\"v\",\"LogLevel\":\"Verbose\",\"Profile\":\"p\"}," +
+                                        "{\"Message\":\"n\",\"LogLevel\":null},{\"Message\":\"v\",\"LogLevel\":\"Verbose\",\"Profile\":\"p\"}," +
                                         $"{{\"Message\":\"l\",\"ForwardedBy\":[\"{serverIP}\"]}},{{\"Message\":\"o\",\"ForwardedBy\":[\"other\"]}}]");
 
             var entries = logger.Entries.ToDictionary(e => (string)e.fields["Message"]);
-            Assert.Equal(new[] { "w", "m", "v", "o" }, entries.Keys);
+            Assert.Equal(new[] { "w", "m", "n", "v", "o" }, entries.Keys);
             Assert.Equal(LogLevel.Warning, entries["w"].level);
             Assert.Equal(LogLevel.Information, entries["m"].level);
             Assert.Equal(LogLevel.Information, entries["m"].fields[Constants.LOG_LEVEL]);
+            Assert.Equal(LogLevel.Information, entries["n"].fields[Constants.LOG_LEVEL]);
             Assert.Equal(LogLevel.Information, entries["v"].level);
             Assert.Equal("Verbose", entries["v"].fields[Constants.LOG_LEVEL]);
             Assert.Equal("undefined", entries["w"].fields[Constants.PROFILE]);
