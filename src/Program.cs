@@ -42,9 +42,9 @@ namespace Meldanix.Diagnostics.NTService
                         }
 
                         // A null BindIP value also skips UseUrls.
-                        if (json.TryGetValue(Constants.BINDIP_KEY, out portStr))
+                        if (json.TryGetValue(Constants.BINDIP_KEY, out var bindIP))
                         {
-                            _bindIP = portStr?.ToString();
+                            _bindIP = bindIP?.ToString();
                         }
                     }
                 }

@@ -37,8 +37,7 @@ namespace Meldanix.Diagnostics.NTService.Controllers
             string body = null;
             using (StreamReader reader = new StreamReader(this.Request.Body, System.Text.Encoding.UTF8))
             {
-                var text = await reader.ReadToEndAsync();
-                body = text;
+                body = await reader.ReadToEndAsync();
             }
 
             await _forwarder.ForwardMessage(body);
